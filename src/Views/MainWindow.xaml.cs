@@ -131,7 +131,7 @@ public partial class MainWindow : Window
             RetroEra.Windows95 => (250d, 244d),
             RetroEra.WindowsXP => (400d, 480d),
             RetroEra.Windows10 => (560d, 520d),
-            _ => (420d, 500d)
+            _ => (440d, 500d)
         };
 
         // Vista and 7 share one layout: black glass for Vista, blue glass for 7.
@@ -177,7 +177,7 @@ public partial class MainWindow : Window
         AddRow(Win95ItemsPanel, "Windows の終了(U)...", ShellIcon(ShutDownIcon), _ => ShowShutDownDialog(DialogThemeMode.Win95ShutDown), "Win95RowStyle", 24);
 
         foreach (StartMenuEntry entry in XpPlaces) AddEntryRow(XpPlacesPanel, entry, "XpRowStyle", 16);
-        foreach (StartMenuEntry entry in Win7Places) AddRow(Win7PlacesPanel, entry.DisplayName, null, _ => Launch(entry), "LightRowStyle", 0);
+        foreach (StartMenuEntry entry in Win7Places) AddEntryRow(Win7PlacesPanel, entry, "LightRowStyle", 16);
 
         foreach (StartMenuEntry entry in Win10RailPlaces) AddEntryRow(Win10RailPanel, entry, "LightRowStyle", 24);
         AddRow(Win10RailPanel, "電源", ShellIcon(ShutDownIcon), b => OpenPopupMenu(b, "Win10PowerMenu", PlacementMode.Top), "LightRowStyle", 24);
@@ -222,18 +222,15 @@ public partial class MainWindow : Window
     private void AddEntryRow(Panel panel, StartMenuEntry entry, string styleKey, double iconSize, Orientation orientation = Orientation.Horizontal)
         => AddRow(panel, entry.DisplayName, IconFor(entry, iconSize), _ => Launch(entry), styleKey, iconSize, orientation);
 
-    private void AddRow(Panel panel, string text, ImageSource? icon, Action<Button> onClick, string styleKey, double iconSize,
+    private void AddRow(Panel panel, string text, ImageSource icon, Action<Button> onClick, string styleKey, double iconSize,
         Orientation orientation = Orientation.Horizontal)
     {
         var content = new StackPanel { Orientation = orientation };
-        if (icon != null)
-        {
-            content.Children.Add(new Image { Source = icon, Width = iconSize, Height = iconSize });
-        }
+        content.Children.Add(new Image { Source = icon, Width = iconSize, Height = iconSize });
         content.Children.Add(new TextBlock
         {
             Text = text,
-            Margin = icon == null ? new Thickness(0) : orientation == Orientation.Horizontal ? new Thickness(8, 0, 0, 0) : new Thickness(0, 8, 0, 0),
+            Margin = orientation == Orientation.Horizontal ? new Thickness(8, 0, 0, 0) : new Thickness(0, 8, 0, 0),
             VerticalAlignment = VerticalAlignment.Center
         });
 
