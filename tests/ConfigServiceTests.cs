@@ -4,6 +4,7 @@ using Xunit;
 
 namespace DaltaTra.Tests;
 
+[Collection("Settings folder")]
 public class ConfigServiceTests : SettingsFolderTest
 {
     [Fact]

@@ -1,12 +1,9 @@
-using Xunit;
-
 namespace DaltaTra.Tests;
 
 /// <summary>
 /// Points ApplicationData ($XDG_CONFIG_HOME on Linux) at a fresh temporary folder for each test.
-/// The classes that use it share one collection, so they never change it at the same time.
+/// The classes that use it are put in one collection, so they never change it at the same time.
 /// </summary>
-[Collection("Settings folder")]
 public abstract class SettingsFolderTest : IDisposable
 {
     private readonly string? _previous = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
