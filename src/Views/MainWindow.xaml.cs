@@ -162,9 +162,13 @@ public partial class MainWindow : Window
             foreach (StartMenuEntry entry in _scanner.Programs) AddEntryRow(Win10ProgramsPanel, entry, "LightRowStyle", 24);
         }
 
-        RefreshRecentItems();
-        // A quick era change from the menu's own right-click menu changes its size while it is open.
-        if (IsVisible) PlaceAtAnchor();
+        // Open refreshes the recent items and the place; only an era change from the menu's own
+        // right-click menu, which keeps it open, needs them here.
+        if (IsVisible)
+        {
+            RefreshRecentItems();
+            PlaceAtAnchor();
+        }
     }
 
     private void BuildFixedItems()
