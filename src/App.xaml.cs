@@ -82,7 +82,7 @@ namespace DaltaTra
             InitializeTrayIcon();
 
             // --minimized 以外で起動された場合は自動でメニューをポップアップ
-            if (!System.Linq.Enumerable.Any(e.Args, a => a.Equals("--minimized", StringComparison.OrdinalIgnoreCase)))
+            if (!e.Args.Any(a => a.Equals("--minimized", StringComparison.OrdinalIgnoreCase)))
             {
                 // Queued rather than called directly, so the toggle runs only after startup has
                 // finished and the windows exist and can be positioned.
@@ -119,11 +119,10 @@ namespace DaltaTra
                 {
                     // Six is the length of the "--era=" prefix, so "--era=XP" yields "xp".
                     string eraName = arg.Substring(6).Trim().ToLowerInvariant();
-                    var cfg = _configService.Current;
                     // An unrecognised value keeps the current era, yet still counts as a change
                     // and causes a save. When several --era= arguments are given, the last one
                     // wins.
-                    cfg.CurrentEra = eraName switch
+                    _configService.Current.CurrentEra = eraName switch
                     {
                         "win95" or "95" => RetroEra.Windows95,
                         "winxp" or "xp" => RetroEra.WindowsXP,
@@ -155,7 +154,7 @@ namespace DaltaTra
                 // toggles the menu again.
                 _registeredWait = ThreadPool.RegisterWaitForSingleObject(
                     _toggleEvent,
-                    new WaitOrTimerCallback(OnIpcToggleSignaled),
+                    OnIpcToggleSignaled,
                     null,
                     Timeout.Infinite,
                     executeOnlyOnce: false);
