@@ -194,10 +194,10 @@ namespace DaltaTra.Services
 
             RectangleGeometry bodyGeometry = new RectangleGeometry(new Rect(1, 6, 14, 7));
             SolidColorBrush bodyBrush = new SolidColorBrush(Color.FromRgb(255, 220, 80));
-            SolidColorBrush outlineBrush = new SolidColorBrush(Color.FromRgb(196, 150, 0));
+            SolidColorBrush tabBrush = new SolidColorBrush(Color.FromRgb(196, 150, 0));
             Pen outline = new Pen(Brushes.Black, 0.9);
 
-            group.Children.Add(new GeometryDrawing(outlineBrush, outline, tabGeometry));
+            group.Children.Add(new GeometryDrawing(tabBrush, outline, tabGeometry));
             group.Children.Add(new GeometryDrawing(bodyBrush, outline, bodyGeometry));
 
             DrawingImage image = new DrawingImage(group);
@@ -371,7 +371,7 @@ namespace DaltaTra.Services
                 BitmapSource bitmapSource = Imaging.CreateBitmapSourceFromHIcon(
                     hIcon,
                     Int32Rect.Empty,
-                    System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+                    BitmapSizeOptions.FromEmptyOptions());
 
                 bitmapSource.Freeze();
                 return bitmapSource;
