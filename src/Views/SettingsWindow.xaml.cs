@@ -42,24 +42,24 @@ public partial class SettingsWindow : Window
         // Clicking a card only stores the era here. It reaches the config when
         // ApplyChangesToConfig runs.
         _selectedEra = era;
-        var seaColor = System.Windows.Media.Color.FromRgb(59, 130, 246);
+        var accentColor = System.Windows.Media.Color.FromRgb(59, 130, 246);
         var dimColor = System.Windows.Media.Color.FromRgb(74, 85, 104);
         // New brushes are made on each call, so no card shares a brush that another card later
         // changes.
         var bgSelected = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(30, 58, 110));
         var bgUnselected = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(37, 43, 55));
-        var seaBrush = new System.Windows.Media.SolidColorBrush(seaColor);
+        var accentBrush = new System.Windows.Media.SolidColorBrush(accentColor);
         var dimBrush = new System.Windows.Media.SolidColorBrush(dimColor);
 
-        CardWin95.BorderBrush = era == RetroEra.Windows95 ? seaBrush : dimBrush;
+        CardWin95.BorderBrush = era == RetroEra.Windows95 ? accentBrush : dimBrush;
         CardWin95.Background = era == RetroEra.Windows95 ? bgSelected : bgUnselected;
-        CardWinXp.BorderBrush = era == RetroEra.WindowsXP ? seaBrush : dimBrush;
+        CardWinXp.BorderBrush = era == RetroEra.WindowsXP ? accentBrush : dimBrush;
         CardWinXp.Background = era == RetroEra.WindowsXP ? bgSelected : bgUnselected;
-        CardVista.BorderBrush = era == RetroEra.WindowsVista ? seaBrush : dimBrush;
+        CardVista.BorderBrush = era == RetroEra.WindowsVista ? accentBrush : dimBrush;
         CardVista.Background = era == RetroEra.WindowsVista ? bgSelected : bgUnselected;
-        CardWin7.BorderBrush = era == RetroEra.Windows7 ? seaBrush : dimBrush;
+        CardWin7.BorderBrush = era == RetroEra.Windows7 ? accentBrush : dimBrush;
         CardWin7.Background = era == RetroEra.Windows7 ? bgSelected : bgUnselected;
-        CardWin10.BorderBrush = era == RetroEra.Windows10 ? seaBrush : dimBrush;
+        CardWin10.BorderBrush = era == RetroEra.Windows10 ? accentBrush : dimBrush;
         CardWin10.Background = era == RetroEra.Windows10 ? bgSelected : bgUnselected;
     }
 
